@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using Host;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VolvaMirror.Tests
+{
+    /// <summary>
+    /// One host world for the whole test run, built in a fresh folder with a config file, as the
+    /// README starts the host; each test puts the player in the state it needs.
+    /// </summary>
+    public static class Game
+    {
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "vm-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string StartLog;
+        public static readonly World World;
+
+        static Game()
+        {
+            Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "halvard.mirrorofmemories.cfg"),
+                "[Mirror]\nTurn key = X\n\n[Pictures]\nQuality = 70\n");
+            Directory.SetCurrentDirectory(Folder);
+            TextWriter outer = System.Console.Out;
+            var log = new StringWriter();
+            System.Console.SetOut(log);
+            try { World = new World(AppContext.BaseDirectory); }
+            finally { System.Console.SetOut(outer); }
+            StartLog = log.ToString();
+        }
+
+        public static string Run(params string[] lines)
+        {
+            string output = "";
+            foreach (string line in lines) output += World.Run(line);
+            return output;
+        }
+
+        /// <summary>Empties the bag and puts the player back at the origin, looking north.</summary>
+        public static void Fresh()
+        {
+            Player p = World.Player;
+            foreach (ItemDrop.ItemData i in p.GetInventory().GetAllItems().ToArray()) p.UnequipItem(i);
+            p.GetInventory().GetAllItems().Clear();
+            Run("inventory close", "language English", "move 0 0 0", "look 0 1.6 10", "wait 0.1");
+        }
+    }
+}
