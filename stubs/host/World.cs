@@ -235,6 +235,7 @@ namespace Host
         private static void Say(string s) => System.Console.WriteLine(s);
         private static string L(string s) => Localization.instance.Localize(s);
         private static string V(Vector3 v) => "(" + v.x.ToString("0.00", Inv) + ", " + v.y.ToString("0.00", Inv) + ", " + v.z.ToString("0.00", Inv) + ")";
+        private static string V(Vector2 v) => "(" + v.x.ToString("0.00", Inv) + ", " + v.y.ToString("0.00", Inv) + ")";
         private static string Yaw(Quaternion q) => Mathf.RoundToInt(q.eulerAngles.y).ToString(Inv);
 
         /// <summary>One frame with the input set by the command.</summary>
@@ -444,7 +445,8 @@ namespace Host
                 Material m = r.sharedMaterial;
                 Texture t = m ? m.mainTexture : null;
                 Say(r.name + ": " + (r.enabled && !r.forceRenderingOff ? "shown" : "hidden") + ", scale " + V(r.transform.localScale)
-                    + ", material " + (m ? m.name : "none") + ", texture " + (t ? t.name + " " + t.width + "x" + t.height : "none"));
+                    + ", material " + (m ? m.name : "none") + ", texture " + (t ? t.name + " " + t.width + "x" + t.height : "none")
+                    + (m && m.mainTextureScale != Vector2.one ? ", showing " + V(m.mainTextureScale) + " from " + V(m.mainTextureOffset) : ""));
             }
         }
 
