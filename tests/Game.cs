@@ -39,6 +39,15 @@ namespace VolvaMirror.Tests
             return output;
         }
 
+        /// <summary>Writes a picture of that size into the local cache, as a freeze leaves it.</summary>
+        public static string Picture(string id, int w = 800, int h = 600)
+        {
+            string file = Path.Combine(Folder, "BepInEx", "cache", "VolvaMirror", id + ".jpg");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, new Texture2D(w, h).EncodeToJPG(80));
+            return file;
+        }
+
         /// <summary>Empties the bag and puts the player back at the origin, looking north.</summary>
         public static void Fresh()
         {

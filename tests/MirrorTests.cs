@@ -135,10 +135,8 @@ namespace VolvaMirror.Tests
         [Fact]
         public void TheHeldMirrorShowsTheNewestShotCroppedToItsPane()
         {
-            var pic = new Texture2D(800, 600) { name = "pic" };
-            Directory.CreateDirectory(Path.GetDirectoryName(Cache("00000000000000aa")));
-            File.WriteAllBytes(Cache("00000000000000aa"), pic.EncodeToJPG(80));
-            File.WriteAllBytes(Cache("00000000000000bb"), new Texture2D(600, 800).EncodeToJPG(80));
+            Game.Picture("00000000000000aa");
+            Game.Picture("00000000000000bb", 600, 800);
             HoldMirror("00000000000000bb:P;00000000000000aa:L");
             // The pane is 0.16 x 0.22, so a 4:3 picture keeps its middle 0.545 of the width.
             string glass = Game.Run("wait 0.6", "inspect RightHand");
