@@ -445,6 +445,7 @@ namespace Host
                 Material m = r.sharedMaterial;
                 Texture t = m ? m.mainTexture : null;
                 Say(r.name + ": " + (r.enabled && !r.forceRenderingOff ? "shown" : "hidden") + ", scale " + V(r.transform.localScale)
+                    + (r.transform.localRotation != Quaternion.identity ? ", turned " + V(r.transform.localEulerAngles) : "")
                     + ", material " + (m ? m.name : "none") + ", texture " + (t ? t.name + " " + t.width + "x" + t.height : "none")
                     + (m && m.mainTextureScale != Vector2.one ? ", showing " + V(m.mainTextureScale) + " from " + V(m.mainTextureOffset) : ""));
             }
