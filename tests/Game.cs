@@ -30,6 +30,7 @@ namespace VolvaMirror.Tests
             try { World = new World(AppContext.BaseDirectory); }
             finally { System.Console.SetOut(outer); }
             StartLog = log.ToString();
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Folder, true);
         }
 
         public static string Run(params string[] lines)

@@ -10,6 +10,14 @@ namespace VolvaMirror.Tests
         {
             Assert.Contains("[Info   :Mirror of Memories] Mirror of Memories 0.2.5 loaded.", Game.StartLog);
             Assert.Contains("Bundle loaded: 18 sounds", Game.StartLog);
+            object Setting(string field)
+            {
+                object entry = typeof(Plugin).GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+                return entry.GetType().GetProperty("Value").GetValue(entry);
+            }
+            Assert.Equal(70, Setting("JpgQuality"));
+            Assert.Equal(0.8f, Setting("Volume"));
+            Assert.Equal("0,0,0", Setting("HandOffset"));
             Game.Fresh();
             // The config file set the turn key to X; the view's hint line shows it.
             string view = Game.Run("give VM_Mirror", "equip VM_Mirror", "press Block", "wait 0.1", "view");
