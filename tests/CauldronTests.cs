@@ -107,7 +107,7 @@ namespace VolvaMirror.Tests
             Game.Run("give Resin");
             Player p = Game.World.Player;
             ItemDrop.ItemData mirror = Mirror.Any(p);
-            string log = Capture(() => Assert.False(cauldron.Develop(p, mirror, Mirror.Shots(mirror)[0])));
+            string log = Game.Capture(() => Assert.False(cauldron.Develop(p, mirror, Mirror.Shots(mirror)[0])));
             Assert.Contains("[message] You need 1 leather scrap and 1 resin", log);
             Assert.Contains("Resin x1", Game.Run("bag"));
             Assert.Single(Mirror.Shots(mirror));
@@ -126,16 +126,6 @@ namespace VolvaMirror.Tests
             ItemDrop.DropItem(PhotoItems.FirstInBag(Game.World.Player), 1, new Vector3(40f, 0f, 0f), Quaternion.identity).name = "photo_a7";
             Assert.Contains("Photo: shown, scale (0.14, 0.18, 1.00), material VM_PhotoInstance, texture vm_photo_00000000000000a7 600x800",
                 Game.Run("wait 0.1", "inspect photo_a7"));
-        }
-
-        private static string Capture(System.Action act)
-        {
-            var w = new System.IO.StringWriter();
-            System.IO.TextWriter outer = System.Console.Out;
-            System.Console.SetOut(w);
-            try { act(); }
-            finally { System.Console.SetOut(outer); }
-            return w.ToString();
         }
     }
 }

@@ -33,6 +33,17 @@ namespace VolvaMirror.Tests
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Folder, true);
         }
 
+        /// <summary>What an action prints.</summary>
+        public static string Capture(Action act)
+        {
+            TextWriter outer = System.Console.Out;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
+            try { act(); }
+            finally { System.Console.SetOut(outer); }
+            return output.ToString();
+        }
+
         public static string Run(params string[] lines)
         {
             string output = "";

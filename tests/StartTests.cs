@@ -54,17 +54,11 @@ namespace VolvaMirror.Tests
         {
             string bundle = Path.Combine(System.AppContext.BaseDirectory, "volvamirror");
             File.Move(bundle, bundle + ".away");
-            var output = new StringWriter();
-            System.IO.TextWriter outer = System.Console.Out;
-            System.Console.SetOut(output);
-            try { new UnityEngine.GameObject("second").AddComponent<Plugin>(); }
-            finally
-            {
-                System.Console.SetOut(outer);
-                File.Move(bundle + ".away", bundle);
-            }
-            Assert.Contains("[Error  :Mirror of Memories] Asset bundle not found: " + bundle, output.ToString());
-            Assert.DoesNotContain("loaded.", output.ToString());
+            string output;
+            try { output = Game.Capture(() => new UnityEngine.GameObject("second").AddComponent<Plugin>()); }
+            finally { File.Move(bundle + ".away", bundle); }
+            Assert.Contains("[Error  :Mirror of Memories] Asset bundle not found: " + bundle, output);
+            Assert.DoesNotContain("loaded.", output);
         }
     }
 }
