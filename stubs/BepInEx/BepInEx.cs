@@ -29,7 +29,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -39,7 +38,6 @@ namespace BepInEx
         public static string BepInExRootPath => Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -51,7 +49,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
@@ -91,7 +89,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }
 
@@ -100,8 +97,7 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         public T Value { get; set; }
-        public T DefaultValue { get; }
-        internal ConfigEntry(T def, T value) { DefaultValue = def; Value = value; }
+        internal ConfigEntry(T value) { Value = value; }
     }
 
     /// <summary>Reads "[Section]" and "Key = value" lines; keys that are missing keep their defaults.</summary>
@@ -135,7 +131,7 @@ namespace BepInEx.Configuration
                 }
                 catch (Exception) { }
             }
-            return new ConfigEntry<T>(defaultValue, value);
+            return new ConfigEntry<T>(value);
         }
     }
 }

@@ -12,7 +12,6 @@ public class Localization
     private readonly Dictionary<string, Dictionary<string, string>> m_languages = new Dictionary<string, Dictionary<string, string>>();
     private string m_language = "English";
 
-    public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = language;
 
     public void AddWord(string language, string key, string text)

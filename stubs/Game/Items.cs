@@ -14,7 +14,7 @@ public class StatusEffect : Object { }
 
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, None }
     public AttackType m_attackType;
 }
 
@@ -24,8 +24,8 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool }
-        public enum AnimationState { Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, LeftTorch, Atgeir, TwoHandedAxe, FishingRod }
+        public enum ItemType { None, Material, Consumable, Torch, Misc, Tool }
+        public enum AnimationState { Unarmed, Torch }
 
         public class SharedData
         {
@@ -172,8 +172,6 @@ public class CraftingStation : MonoBehaviour
 public class Recipe : Object
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
@@ -188,7 +186,6 @@ public class ObjectDB : MonoBehaviour
     private void Awake() { instance = this; }
 
     public GameObject GetItemPrefab(string name) => m_items.Find(i => i && i.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(i => i && i.name.GetStableHashCode() == hash);
 }
 
 public class PieceTable : MonoBehaviour
@@ -206,7 +203,7 @@ public class Piece : MonoBehaviour
         public bool m_recover = true;
     }
 
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, All = 100 }
+    public enum PieceCategory { Misc, Crafting, Furniture }
 
     public string m_name = "";
     public string m_description = "";

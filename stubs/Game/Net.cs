@@ -45,8 +45,6 @@ public class ZPackage
 
     public byte[] GetArray() => m_stream.ToArray();
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int Size() => (int)m_stream.Length;
-    internal bool AtEnd => m_stream.Position >= m_stream.Length;
 
     internal void WriteValue(object v)
     {
@@ -137,7 +135,6 @@ public class ZNet : MonoBehaviour
     public string GetWorldName() => m_worldName;
     public long GetWorldUID() => m_worldUID;
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
-    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public void AddPeer(ZNetPeer peer) => m_peers.Add(peer);
 }
 
@@ -149,13 +146,9 @@ public class ZRoutedRpc
 
     public ZRoutedRpc() { instance = this; }
 
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
 
     public long GetServerPeerID() => ZNet.GetUID();
-
-    public void InvokeRoutedRPC(string method, params object[] args) => InvokeRoutedRPC(GetServerPeerID(), method, args);
 
     public void InvokeRoutedRPC(long target, string method, params object[] args)
     {
@@ -201,9 +194,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => true;
 
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
     public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => m_functions[name] = f;
 
@@ -228,14 +218,12 @@ public class ZDO
     public void Set(int hash, bool v) => m_values[hash] = v;
     public void Set(int hash, int v) => m_values[hash] = v;
     public void Set(int hash, float v) => m_values[hash] = v;
-    public void Set(int hash, long v) => m_values[hash] = v;
 
     private T Get<T>(int hash, T def) => m_values.TryGetValue(hash, out object v) && v is T t ? t : def;
     public string GetString(int hash, string def = "") => Get(hash, def);
     public bool GetBool(int hash, bool def = false) => Get(hash, def);
     public int GetInt(int hash, int def = 0) => Get(hash, def);
     public float GetFloat(int hash, float def = 0f) => Get(hash, def);
-    public long GetLong(int hash, long def = 0L) => Get(hash, def);
 }
 
 /// <summary>The game's prefab registry and its live network objects.</summary>
@@ -248,7 +236,6 @@ public class ZNetScene : MonoBehaviour
     private void Awake() { instance = this; }
 
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p && p.name == name);
-    public GameObject GetPrefab(int hash) => m_prefabs.Find(p => p && p.name.GetStableHashCode() == hash);
 
     public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
 }

@@ -38,7 +38,6 @@ public static class ZInput
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
     protected bool m_dead;
     public bool IsDead() => m_dead;
 }
@@ -97,7 +96,6 @@ public class Player : Humanoid
     private void Awake()
     {
         m_localPlayer = this;
-        m_name = m_playerName;
     }
 
     public long GetPlayerID() => m_playerID;

@@ -30,8 +30,8 @@ namespace Jotunn.Extensions
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
+    public enum VersionStrictness { None, Minor }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute

@@ -1,19 +1,18 @@
 // Stand-in for Unity's audio: AudioClip (a name and a length), AudioSource (its settings; PlayOneShot
 // prints "[sound] <clip> <volume>" to standard output, nothing is mixed) and, in UnityEngine.Audio,
-// AudioMixer and AudioMixerGroup as named objects. Written from what src/ and the host call.
+// AudioMixerGroup as a named object. Written from what src/ and the host call.
 using System;
 using System.Globalization;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {
         private AudioClip() { }
 
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         /// <summary>Seconds: samples / frequency.</summary>
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
@@ -22,19 +21,13 @@ namespace UnityEngine
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0)
                 throw new ArgumentException("AudioClip.Create needs positive samples, channels and frequency");
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            return new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
         }
     }
 
     public class AudioSource : Behaviour
     {
-        private float m_playStart;
-        private bool m_playing;
-
-        public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
@@ -50,29 +43,10 @@ namespace UnityEngine
             if (!clip || !isActiveAndEnabled) return;
             System.Console.WriteLine("[sound] " + clip.name + " " + (volumeScale * volume).ToString("0.##", CultureInfo.InvariantCulture));
         }
-
-        /// <summary>Starts the source's own clip; only isPlaying follows it.</summary>
-        public void Play()
-        {
-            if (!clip || !isActiveAndEnabled) return;
-            m_playStart = Time.time;
-            m_playing = true;
-        }
-
-        public void Stop() => m_playing = false;
-
-        /// <summary>True from Play until the clip's length (over pitch) has passed, or Stop; always while looping.</summary>
-        public bool isPlaying =>
-            m_playing && clip && (loop || Time.time - m_playStart < clip.length / Math.Max(Math.Abs(pitch), 1e-3f));
     }
 }
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object { }
-
-    public class AudioMixerGroup : Object
-    {
-        public AudioMixer audioMixer { get; set; }
-    }
+    public class AudioMixerGroup : Object { }
 }

@@ -76,12 +76,6 @@ namespace UnityEngine
             return clone.m_components[index];
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
-
         /// <summary>Live components of that type on objects that are active in the hierarchy.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object
         {
@@ -290,11 +284,9 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name; set { if (m_gameObject != null) m_gameObject.name = value; } }
-        public string tag => m_gameObject.tag;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
@@ -358,8 +350,6 @@ namespace UnityEngine
             co.Step();
             return co;
         }
-
-        public void StopCoroutine(Coroutine co) { if (co != null) co.Stop(); }
 
         public void StopAllCoroutines()
         {
@@ -442,17 +432,11 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 30f;
         public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float fixedDeltaTime => 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)Engine.Clock.Elapsed.TotalSeconds;
     }
 
     public static class Debug
     {
-        public static void Log(object m) => System.Console.WriteLine("[debug] " + m);
-        public static void LogWarning(object m) => System.Console.WriteLine("[warning] " + m);
         public static void LogError(object m) => System.Console.WriteLine("[error] " + m);
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for Unity's physics queries: Collider, BoxCollider, RaycastHit, LayerMask (with the
-// game's layer names) and Physics.Raycast/RaycastAll/SphereCast. There is no simulation; queries
+// game's layer names) and Physics.RaycastAll/SphereCast. There is no simulation; queries
 // test rays against every live BoxCollider as an oriented box in world space.
 using System;
 using System.Collections.Generic;
@@ -12,8 +12,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        /// <summary>The world-space box that holds the collider.</summary>
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     /// <summary>A box of <see cref="size"/> around <see cref="center"/>, both in the transform's local space.</summary>
@@ -21,25 +19,6 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; } = Vector3.zero;
         public Vector3 size { get; set; } = Vector3.one;
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 min = Vector3.one * float.PositiveInfinity, max = Vector3.one * float.NegativeInfinity;
-                for (int i = 0; i < 8; i++)
-                {
-                    var corner = center + new Vector3(
-                        ((i & 1) == 0 ? -0.5f : 0.5f) * size.x,
-                        ((i & 2) == 0 ? -0.5f : 0.5f) * size.y,
-                        ((i & 4) == 0 ? -0.5f : 0.5f) * size.z);
-                    var w = transform.TransformPoint(corner);
-                    min = Vector3.Min(min, w);
-                    max = Vector3.Max(max, w);
-                }
-                return new Bounds((min + max) * 0.5f, max - min);
-            }
-        }
     }
 
     public struct RaycastHit
@@ -48,7 +27,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     /// <summary>A set of layers as bits. The game's layer names map to fixed numbers.</summary>
@@ -62,11 +40,6 @@ namespace UnityEngine
             ["character_net"] = 17, ["hitbox"] = 19, ["Default_small"] = 20, ["weapon"] = 22,
             ["smoke"] = 23, ["viewblock"] = 24, ["character_noenv"] = 26, ["vehicle"] = 28,
         };
-
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
 
         /// <summary>The layer's number, or -1 for a name the game does not have.</summary>
         public static int NameToLayer(string layerName) =>
@@ -88,21 +61,12 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
         /// <summary>Whether UseGlobal queries hit triggers (Unity's project default is yes).</summary>
         public static bool queriesHitTriggers { get; set; } = true;
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
 
         /// <summary>Sweeps a sphere along the ray: each box is grown by the radius, so corners count as
         /// square. Boxes the sphere already touches at the start are not hit. The point is where the

@@ -1,22 +1,19 @@
 // Stand-in for Unity's rendering objects, written from what src/ and the host call: Shader (a name),
 // Material (a property bag of colours, floats, textures with scale/offset, and keywords), Mesh (readable
-// arrays and bounds), MeshFilter, Renderer/MeshRenderer/SkinnedMeshRenderer (material slots, with a
-// per-renderer instance made on first use of .material), Light, Camera and Sprite. Nothing is drawn.
+// arrays and bounds), MeshFilter, Renderer/MeshRenderer/SkinnedMeshRenderer (material slots), Light,
+// Camera and Sprite. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum MaterialGlobalIlluminationFlags
-    {
-        None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4
-    }
+    public enum MaterialGlobalIlluminationFlags { RealtimeEmissive = 1, EmissiveIsBlack = 4 }
 
     /// <summary>A shader known only by its name; Find gives the same object for the same name.</summary>
     public sealed class Shader : Object
@@ -85,7 +82,6 @@ namespace UnityEngine
             m_colors.TryGetValue(name, out Color c) ? c : name == "_Color" ? Color.white : Color.clear;
 
         public void SetFloat(string name, float value) => m_floats[name] = value;
-        public float GetFloat(string name) => m_floats.TryGetValue(name, out float f) ? f : 0f;
 
         public void SetTexture(string name, Texture value) => m_textures[name] = value;
         public Texture GetTexture(string name) => m_textures.TryGetValue(name, out Texture t) && t ? t : null;
@@ -97,12 +93,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
-        public string[] shaderKeywords
-        {
-            get { var k = new string[m_keywords.Count]; m_keywords.CopyTo(k); Array.Sort(k, StringComparer.Ordinal); return k; }
-            set => m_keywords = new HashSet<string>(value ?? new string[0]);
-        }
 
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
@@ -120,7 +110,6 @@ namespace UnityEngine
 
         public bool isReadable => true;
         public Bounds bounds { get; set; }
-        public int vertexCount => m_vertices.Length;
 
         /// <summary>Setting the vertices recalculates the bounds.</summary>
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = Dup(value); RecalculateBounds(); } }
@@ -177,48 +166,20 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        private Mesh m_instance;
-
         public Mesh sharedMesh { get; set; }
-
-        /// <summary>A clone makes its own copy on first use too.</summary>
-        protected internal override void AfterClone() => m_instance = null;
-
-        /// <summary>The filter's own copy of its mesh, made on first use.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                Mesh shared = sharedMesh;
-                if (!shared) return null;
-                if (!ReferenceEquals(shared, m_instance))
-                {
-                    m_instance = Instantiate(shared);
-                    m_instance.name = shared.name + " Instance";
-                    sharedMesh = m_instance;
-                }
-                return m_instance;
-            }
-            set { sharedMesh = value; m_instance = value; }
-        }
     }
 
     /// <summary>Material slots and draw settings. Cloning a renderer copies its slot array.</summary>
     public class Renderer : Component
     {
         private Material[] m_materials = new Material[0];
-        private List<Material> m_instances = new List<Material>();
 
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
 
-        protected internal override void AfterClone()
-        {
-            m_materials = (Material[])m_materials.Clone();
-            m_instances = new List<Material>();
-        }
+        protected internal override void AfterClone() => m_materials = (Material[])m_materials.Clone();
 
         /// <summary>The first slot; setting it replaces the first slot (or makes one).</summary>
         public Material sharedMaterial
@@ -237,86 +198,32 @@ namespace UnityEngine
             get => (Material[])m_materials.Clone();
             set => m_materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
-
-        /// <summary>The first slot as this renderer's own instance, made from the shared one on first use.</summary>
-        public Material material
-        {
-            get => Own(0);
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_materials.Length; i++) Own(i);
-                return (Material[])m_materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
-        private Material Own(int i)
-        {
-            if (i >= m_materials.Length || !m_materials[i]) return null;
-            Material m = m_materials[i];
-            if (m_instances.Contains(m)) return m;
-            m = new Material(m) { name = m.name + " (Instance)" };
-            m_instances.Add(m);
-            m_materials[i] = m;
-            return m;
-        }
     }
 
     public class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-    }
+    public class SkinnedMeshRenderer : Renderer { }
 
-    public class Light : Behaviour
-    {
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-    }
+    public class Light : Behaviour { }
 
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-
-        /// <summary>The first enabled camera, on an active object, tagged "MainCamera"; null if none.</summary>
-        public static Camera main
-        {
-            get
-            {
-                foreach (Camera c in FindObjectsOfType<Camera>())
-                    if (c.enabled && c.gameObject.tag == "MainCamera") return c;
-                return null;
-            }
-        }
     }
 
-    /// <summary>A rectangle of a texture; pivot is in pixels of the rectangle, as in Unity.</summary>
+    /// <summary>A rectangle of a texture.</summary>
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         private Sprite() { }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
             if (!texture) throw new ArgumentNullException(nameof(texture));
-            return new Sprite
-            {
-                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height)
-            };
+            return new Sprite { texture = texture, rect = rect };
         }
     }
 }

@@ -8,9 +8,9 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
 
     /// <summary>Base of all textures: a size, sampling settings and Color32 pixels, bottom row first.</summary>
     public class Texture : Object
@@ -104,13 +104,6 @@ namespace UnityEngine
             for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = Keep(colors[i]);
         }
 
-        public Color[] GetPixels()
-        {
-            var c = new Color[m_pixels.Length];
-            for (int i = 0; i < c.Length; i++) c[i] = m_pixels[i];
-            return c;
-        }
-
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length < m_pixels.Length)
@@ -120,24 +113,8 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) => Texel(x, y);
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = Keep(color);
-        }
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            FilterMode f = filterMode;
-            filterMode = FilterMode.Bilinear;
-            Color c = Sample(u, v);
-            filterMode = f;
-            return c;
-        }
-
         /// <summary>Uploads to the GPU in Unity; the pixels here are already what is drawn.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, true);
 
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
         {
@@ -175,13 +152,7 @@ namespace UnityEngine
     {
         public static RenderTexture active { get; set; }
 
-        public int depth { get; }
-
-        public RenderTexture(int width, int height, int depth)
-        {
-            this.depth = depth;
-            Allocate(width, height);
-        }
+        public RenderTexture(int width, int height, int depth) => Allocate(width, height);
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) =>
             new RenderTexture(width, height, depthBuffer) { name = "TempBuffer" };
@@ -192,14 +163,10 @@ namespace UnityEngine
             if (ReferenceEquals(active, temp)) active = null;
             DestroyImmediate(temp);
         }
-
-        public void Release() { }
     }
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
-
         /// <summary>
         /// Each destination pixel (x, y) takes uv = ((x + 0.5) / w, (y + 0.5) / h) and samples the
         /// source at uv * scale + offset, with the source's filter and wrap mode.

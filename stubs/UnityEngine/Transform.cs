@@ -21,11 +21,9 @@ namespace UnityEngine
         }
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root => m_parent == null ? this : m_parent.root;
         public int childCount => m_children.Count;
         public Transform GetChild(int i) => m_children[i];
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             bool before = gameObject.activeInHierarchy;
@@ -101,10 +99,6 @@ namespace UnityEngine
             return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
     }
 
     /// <summary>A UI element's transform; the layout fields are only held.</summary>

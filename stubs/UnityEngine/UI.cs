@@ -5,18 +5,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
-    public enum TextAnchor
-    {
-        UpperLeft, UpperCenter, UpperRight,
-        MiddleLeft, MiddleCenter, MiddleRight,
-        LowerLeft, LowerCenter, LowerRight
-    }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleCenter, LowerCenter }
 
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     /// <summary>The root of a UI tree. It holds its settings; the host decides what is shown.</summary>
     [RequireComponent(typeof(RectTransform))]
@@ -27,11 +21,7 @@ namespace UnityEngine
     }
 
     /// <summary>A font known only by its name.</summary>
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-    }
+    public class Font : Object { }
 }
 
 namespace UnityEngine.Events
@@ -39,14 +29,12 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
 
     /// <summary>A list of callbacks. Invoke calls them in the order added, on a snapshot of the list,
-    /// so a callback may add or remove listeners safely.</summary>
+    /// so a callback may add listeners safely.</summary>
     public class UnityEvent
     {
         private readonly List<UnityAction> m_calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { if (call != null) m_calls.Add(call); }
-        public void RemoveListener(UnityAction call) { m_calls.Remove(call); }
-        public void RemoveAllListeners() { m_calls.Clear(); }
 
         public void Invoke()
         {
@@ -76,7 +64,6 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     public class Text : MaskableGraphic
@@ -84,12 +71,9 @@ namespace UnityEngine.UI
         public string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; } = FontStyle.Normal;
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
         public HorizontalWrapMode horizontalOverflow { get; set; } = HorizontalWrapMode.Wrap;
         public VerticalWrapMode verticalOverflow { get; set; } = VerticalWrapMode.Truncate;
-        public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
     }
 
     /// <summary>A drop shadow behind a graphic; Outline draws it on all four sides.</summary>
