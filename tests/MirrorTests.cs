@@ -84,16 +84,17 @@ namespace VolvaMirror.Tests
         [Fact]
         public void FreezingCropsTheGlassAndStoresTheShot()
         {
+            GradientScreen();
+            HoldMirror();
             ConfigEntry<bool> painterly = (ConfigEntry<bool>)typeof(Plugin).GetField("Painterly", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             painterly.Value = false;
             try
             {
-                GradientScreen();
-                HoldMirror();
-                string log = Game.Run("press Block", "press Attack", "wait 2.5", "key X", "wait 0.5", "press Attack", "wait 2.5", "press Block", "bag");
+                string log = Game.Run("peer 201", "press Block", "press Attack", "wait 2.5", "key X", "wait 0.5", "press Attack", "wait 2.5", "press Block", "bag");
                 Match m = Regex.Match(log, "vm_shots=([0-9a-f]{16}):L;([0-9a-f]{16}):P");
                 Assert.True(m.Success, log);
                 Assert.Contains("[fx] sfx_build_hammer_crystal", log);
+                Assert.Contains("[to 201] VolvaMirror_Snap (", log);
                 Assert.Contains("Visions in the mirror: 2/6", Game.Run("tooltip 1"));
 
                 // The wide glass is 1065.6x799.2 at (427.2, 140.4) of the screen, the tall one

@@ -52,6 +52,7 @@ namespace VolvaMirror.Tests
         [Fact]
         public void WithoutTheBundleNothingAfterItIsSetUp()
         {
+            Assert.NotNull(Game.World);
             string bundle = Path.Combine(System.AppContext.BaseDirectory, "volvamirror");
             File.Move(bundle, bundle + ".away");
             string output;

@@ -217,13 +217,11 @@ public class ZDO
     public void Set(int hash, string v) => m_values[hash] = v;
     public void Set(int hash, bool v) => m_values[hash] = v;
     public void Set(int hash, int v) => m_values[hash] = v;
-    public void Set(int hash, float v) => m_values[hash] = v;
 
     private T Get<T>(int hash, T def) => m_values.TryGetValue(hash, out object v) && v is T t ? t : def;
     public string GetString(int hash, string def = "") => Get(hash, def);
     public bool GetBool(int hash, bool def = false) => Get(hash, def);
     public int GetInt(int hash, int def = 0) => Get(hash, def);
-    public float GetFloat(int hash, float def = 0f) => Get(hash, def);
 }
 
 /// <summary>The game's prefab registry and its live network objects.</summary>
