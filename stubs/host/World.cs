@@ -239,7 +239,7 @@ namespace Host
         private static string Yaw(Quaternion q) => Mathf.RoundToInt(q.eulerAngles.y).ToString(Inv);
 
         /// <summary>One frame with the input set by the command.</summary>
-        public void Frame()
+        private void Frame()
         {
             Engine.Frame();
             ZInput.ClearFrame();
