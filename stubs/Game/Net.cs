@@ -168,7 +168,7 @@ public class ZRoutedRpc
     {
         if (!m_functions.TryGetValue(method, out Delegate f)) return;
         try { ZPackage.Call(f, sender, pkg); }
-        catch (Exception e) { System.Console.WriteLine("[exception] " + (e.InnerException ?? e)); }
+        catch (Exception e) { Engine.Report(e); }
     }
 }
 
@@ -205,7 +205,7 @@ public class ZNetView : MonoBehaviour
         if (!IsValid() || !m_functions.TryGetValue(method, out Delegate f)) return;
         if (target != Everybody && target != ZNet.GetUID()) return;
         try { ZPackage.Call(f, ZNet.GetUID(), ZPackage.Pack(args)); }
-        catch (Exception e) { System.Console.WriteLine("[exception] " + (e.InnerException ?? e)); }
+        catch (Exception e) { Engine.Report(e); }
     }
 }
 
