@@ -124,8 +124,9 @@ namespace VolvaMirror.Tests
             Assert.StartsWith("vm_thumb_00000000000000a7 600x600 of vm_photo_00000000000000a7 600x800", Game.Run("icon 1"));
 
             ItemDrop.DropItem(PhotoItems.FirstInBag(Game.World.Player), 1, new Vector3(40f, 0f, 0f), Quaternion.identity).name = "photo_a7";
-            Assert.Contains("Photo: shown, scale (0.14, 0.18, 1.00), material VM_PhotoInstance, texture vm_photo_00000000000000a7 600x800",
-                Game.Run("wait 0.1", "inspect photo_a7"));
+            string ground = Game.Run("wait 0.1", "inspect photo_a7");
+            Assert.Contains("Photo: shown, scale (0.14, 0.18, 1.00), material VM_PhotoInstance, texture vm_photo_00000000000000a7 600x800", ground);
+            Assert.DoesNotContain("Raspberry", ground);
         }
     }
 }

@@ -116,8 +116,11 @@ namespace Host
         {
             GameObject go = Prefab(name, LayerMask.NameToLayer("item"));
             go.AddComponent<ZNetView>();
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
-            go.AddComponent<MeshRenderer>().sharedMaterial = Mat(name + "_mat", "Custom/Item");
+            // As in the game, the item's visual is a child of the prefab.
+            var model = new GameObject("model");
+            model.transform.SetParent(go.transform, false);
+            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
+            model.AddComponent<MeshRenderer>().sharedMaterial = Mat(name + "_mat", "Custom/Item");
             go.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
             var drop = go.AddComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
