@@ -145,9 +145,7 @@ public class Player : Humanoid
     {
         m_hovering = null;
         if (!m_eye) return;
-        var hits = new List<RaycastHit>(Physics.RaycastAll(m_eye.position, m_lookDir, m_maxInteractDistance));
-        hits.Sort((a, b) => a.distance.CompareTo(b.distance));
-        foreach (RaycastHit h in hits)
+        foreach (RaycastHit h in Physics.RaycastAll(m_eye.position, m_lookDir, m_maxInteractDistance))
         {
             if (h.collider.transform.IsChildOf(transform) || (m_placementGhost && h.collider.transform.IsChildOf(m_placementGhost.transform))) continue;
             if (h.collider.GetComponentInParent<Hoverable>() != null) m_hovering = h.collider.gameObject;
@@ -180,9 +178,10 @@ public class Player : Humanoid
         float bestDist = float.MaxValue;
         foreach (RaycastHit h in Physics.RaycastAll(cam.position, cam.forward, 50f))
         {
-            if (h.collider.transform.IsChildOf(transform) || h.distance >= bestDist) continue;
+            if (h.collider.transform.IsChildOf(transform)) continue;
             best = h;
             bestDist = h.distance;
+            break;
         }
         if (bestDist > m_maxPlaceDistance + 3f) { m_placementGhost.SetActive(false); return; }
         m_placementGhost.SetActive(true);

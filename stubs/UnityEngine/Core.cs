@@ -208,13 +208,7 @@ namespace UnityEngine
             if (!Alive(this)) return;
             bool wasActive = activeInHierarchy;
             foreach (Transform child in m_transform.Children.ToArray()) child.gameObject.DestroyNow();
-            foreach (Component c in m_components.ToArray())
-            {
-                if (wasActive && c is Behaviour b && b.enabled) Engine.Send(c, "OnDisable");
-                if (c is MonoBehaviour mb && mb.m_awoken) Engine.Send(c, "OnDestroy");
-                c.m_destroyed = true;
-                (c as MonoBehaviour)?.StopAllCoroutines();
-            }
+            foreach (Component c in m_components.ToArray()) c.TearDown(wasActive);
             m_transform.SetParentSilently(null, true);
             m_destroyed = true;
             Engine.Unregister(this);
@@ -301,13 +295,19 @@ namespace UnityEngine
         /// <summary>Called on each component that Instantiate copied, after references were remapped.</summary>
         protected internal virtual void AfterClone() { }
 
-        internal void DestroyNow()
+        /// <summary>OnDisable (if it was live), OnDestroy, its coroutines stopped; then it reads as destroyed.</summary>
+        internal void TearDown(bool wasActive)
         {
-            if (!Alive(this) || this is Transform) return;
-            if (m_gameObject.activeInHierarchy && this is Behaviour b && b.enabled) Engine.Send(this, "OnDisable");
+            if (wasActive && this is Behaviour b && b.enabled) Engine.Send(this, "OnDisable");
             if (this is MonoBehaviour mb && mb.m_awoken) Engine.Send(this, "OnDestroy");
             (this as MonoBehaviour)?.StopAllCoroutines();
             m_destroyed = true;
+        }
+
+        internal void DestroyNow()
+        {
+            if (!Alive(this) || this is Transform) return;
+            TearDown(m_gameObject.activeInHierarchy);
             m_gameObject.m_components.Remove(this);
         }
     }
@@ -332,14 +332,13 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool m_awoken, m_started;
-        internal readonly List<Coroutine> m_routines = new List<Coroutine>();
+        internal List<Coroutine> m_routines = new List<Coroutine>();
 
         internal override Component CopyComponent()
         {
             var c = (MonoBehaviour)base.CopyComponent();
             c.m_awoken = c.m_started = false;
-            typeof(MonoBehaviour).GetField(nameof(m_routines), BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(c, new List<Coroutine>());
+            c.m_routines = new List<Coroutine>();
             return c;
         }
 

@@ -104,12 +104,7 @@ namespace UnityEngine
             for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = Keep(colors[i]);
         }
 
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length < m_pixels.Length)
-                throw new ArgumentException("SetPixels needs " + m_pixels.Length + " pixels for " + width + "x" + height);
-            for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = Keep(colors[i]);
-        }
+        public void SetPixels(Color[] colors) => SetPixels32(colors == null ? null : Array.ConvertAll(colors, c => (Color32)c));
 
         public Color GetPixel(int x, int y) => Texel(x, y);
 

@@ -183,15 +183,21 @@ namespace Host
         // ------------------------------------------------------------------ commands
 
         /// <summary>Runs one command line and returns what it printed.</summary>
-        public string Run(string line)
+        public string Run(string line) => Capture(() =>
         {
-            TextWriter outer = System.Console.Out;
-            var capture = new StringWriter();
-            System.Console.SetOut(capture);
             try { Execute(line); }
             catch (Exception e) { System.Console.WriteLine("[exception] " + e); }
+        });
+
+        /// <summary>What an action prints.</summary>
+        public static string Capture(Action act)
+        {
+            TextWriter outer = System.Console.Out;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
+            try { act(); }
             finally { System.Console.SetOut(outer); }
-            return capture.ToString();
+            return output.ToString();
         }
 
         private void Execute(string line)
@@ -237,8 +243,6 @@ namespace Host
 
         private static void Say(string s) => System.Console.WriteLine(s);
         private static string L(string s) => Localization.instance.Localize(s);
-        private static string V(Vector3 v) => "(" + v.x.ToString("0.00", Inv) + ", " + v.y.ToString("0.00", Inv) + ", " + v.z.ToString("0.00", Inv) + ")";
-        private static string V(Vector2 v) => "(" + v.x.ToString("0.00", Inv) + ", " + v.y.ToString("0.00", Inv) + ")";
         private static string Yaw(Quaternion q) => Mathf.RoundToInt(q.eulerAngles.y).ToString(Inv);
 
         /// <summary>One frame with the input set by the command.</summary>
@@ -293,7 +297,7 @@ namespace Host
             Player.SetSelectedPiece(prefab);
             Frame();
             Transform g = Ghost();
-            Say(g && g.gameObject.activeSelf ? "ghost at " + V(g.position) + " facing " + Yaw(g.rotation) : "no place for the ghost");
+            Say(g && g.gameObject.activeSelf ? "ghost at " + g.position + " facing " + Yaw(g.rotation) : "no place for the ghost");
         }
 
         private Transform Ghost() =>
@@ -304,7 +308,7 @@ namespace Host
             GameObject go = Player.PlacePiece();
             if (!go) { Say("nothing to build"); return; }
             Player.SetSelectedPiece(null);
-            Say("placed " + go.name.Replace("(Clone)", "") + " at " + V(go.transform.position) + " facing " + Yaw(go.transform.rotation));
+            Say("placed " + go.name.Replace("(Clone)", "") + " at " + go.transform.position + " facing " + Yaw(go.transform.rotation));
             Frame();
         }
 
@@ -344,7 +348,7 @@ namespace Host
         private static void Ground()
         {
             foreach (ItemDrop d in Object.FindObjectsOfType<ItemDrop>())
-                Say(d.name.Replace("(Clone)", "") + " x" + d.m_itemData.m_stack + " at " + V(d.transform.position) + Data(d.m_itemData));
+                Say(d.name.Replace("(Clone)", "") + " x" + d.m_itemData.m_stack + " at " + d.transform.position + Data(d.m_itemData));
         }
 
         private static string Needs(Piece.Requirement[] rs) =>
@@ -371,7 +375,7 @@ namespace Host
             Say("active " + P("Active") + ", selfie " + P("Selfie") + ", fov " + ((float)P("Fov")).ToString("0.0", Inv));
             Transform cam = GameCamera.instance.transform;
             Camera c = cam.GetComponent<Camera>();
-            Say("camera at " + V(cam.position) + " looking " + V(cam.forward) + ", field of view " + c.fieldOfView.ToString("0.0", Inv));
+            Say("camera at " + cam.position + " looking " + cam.forward + ", field of view " + c.fieldOfView.ToString("0.0", Inv));
             Say("hud hidden " + Hud.instance.m_userHidden + ", hidden renderers "
                 + Player.GetComponentsInChildren<Renderer>(true).Count(r => r.forceRenderingOff));
             GameObject ui = GameObject.Find("VolvaMirrorUI");
@@ -447,10 +451,10 @@ namespace Host
             {
                 Material m = r.sharedMaterial;
                 Texture t = m ? m.mainTexture : null;
-                Say(r.name + ": " + (r.enabled && !r.forceRenderingOff ? "shown" : "hidden") + ", scale " + V(r.transform.localScale)
-                    + (r.transform.localRotation != Quaternion.identity ? ", turned " + V(r.transform.localEulerAngles) : "")
+                Say(r.name + ": " + (r.enabled && !r.forceRenderingOff ? "shown" : "hidden") + ", scale " + r.transform.localScale
+                    + (r.transform.localRotation != Quaternion.identity ? ", turned " + r.transform.localEulerAngles : "")
                     + ", material " + (m ? m.name : "none") + ", texture " + (t ? t.name + " " + t.width + "x" + t.height : "none")
-                    + (m && m.mainTextureScale != Vector2.one ? ", showing " + V(m.mainTextureScale) + " from " + V(m.mainTextureOffset) : ""));
+                    + (m && m.mainTextureScale != Vector2.one ? ", showing " + m.mainTextureScale + " from " + m.mainTextureOffset : ""));
             }
         }
 
