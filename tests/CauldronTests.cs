@@ -107,7 +107,7 @@ namespace VolvaMirror.Tests
             Game.Run("give Resin");
             Player p = Game.World.Player;
             ItemDrop.ItemData mirror = Mirror.Any(p);
-            string log = Game.Capture(() => Assert.False(cauldron.Develop(p, mirror, Mirror.Shots(mirror)[0])));
+            string log = Host.World.Capture(() => Assert.False(cauldron.Develop(p, mirror, Mirror.Shots(mirror)[0])));
             Assert.Contains("[message] You need 1 leather scrap and 1 resin", log);
             Assert.Contains("Resin x1", Game.Run("bag"));
             Assert.Single(Mirror.Shots(mirror));

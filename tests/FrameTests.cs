@@ -13,7 +13,7 @@ namespace VolvaMirror.Tests
         }
 
         /// <summary>A wall 4 m ahead (its face at z = 3.9) with a carved frame built on it, hovered.</summary>
-        private static void FrameOnWall(float x)
+        internal static void FrameOnWall(float x)
         {
             Game.Fresh();
             Game.Run($"wall {x} 1.5 4 3 3 0.2", "give Hammer", $"move {x} 0 1.5", $"look {x} 1.7 3.9", "place VM_FrameM", "build", $"look {x} 1.6 3.9");

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using BepInEx.Configuration;
 using Host;
 using UnityEngine;
 using Xunit;
@@ -24,24 +26,10 @@ namespace VolvaMirror.Tests
             File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "halvard.mirrorofmemories.cfg"),
                 "[Mirror]\nTurn key = X\n\n[Pictures]\nQuality = 70\n");
             Directory.SetCurrentDirectory(Folder);
-            TextWriter outer = System.Console.Out;
-            var log = new StringWriter();
-            System.Console.SetOut(log);
-            try { World = new World(AppContext.BaseDirectory); }
-            finally { System.Console.SetOut(outer); }
-            StartLog = log.ToString();
+            World world = null;
+            StartLog = World.Capture(() => world = new World(AppContext.BaseDirectory));
+            World = world;
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Folder, true);
-        }
-
-        /// <summary>What an action prints.</summary>
-        public static string Capture(Action act)
-        {
-            TextWriter outer = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { act(); }
-            finally { System.Console.SetOut(outer); }
-            return output.ToString();
         }
 
         public static string Run(params string[] lines)
@@ -51,10 +39,20 @@ namespace VolvaMirror.Tests
             return output;
         }
 
+        /// <summary>A picture's file in the local cache.</summary>
+        public static string Cache(string id) => Path.Combine(Folder, "BepInEx", "cache", "VolvaMirror", id + ".jpg");
+
+        /// <summary>A picture's file in the server's folder for this world.</summary>
+        public static string WorldFile(string id) => Path.Combine(Folder, "BepInEx", "volvamirror_photos", "Midgard_1234567890", id + ".jpg");
+
+        /// <summary>A plug-in setting.</summary>
+        public static ConfigEntry<T> Setting<T>(string field) =>
+            (ConfigEntry<T>)typeof(Plugin).GetField(field, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+
         /// <summary>Writes a picture of that size into the local cache, as a freeze leaves it.</summary>
         public static string Picture(string id, int w = 800, int h = 600)
         {
-            string file = Path.Combine(Folder, "BepInEx", "cache", "VolvaMirror", id + ".jpg");
+            string file = Cache(id);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, new Texture2D(w, h).EncodeToJPG(80));
             return file;

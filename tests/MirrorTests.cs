@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -9,8 +8,6 @@ namespace VolvaMirror.Tests
 {
     public class MirrorTests
     {
-        private static string Cache(string id) => Path.Combine(Game.Folder, "BepInEx", "cache", "VolvaMirror", id + ".jpg");
-
         private static void HoldMirror(string shots = null)
         {
             Game.Fresh();
@@ -86,7 +83,7 @@ namespace VolvaMirror.Tests
         {
             GradientScreen();
             HoldMirror();
-            ConfigEntry<bool> painterly = (ConfigEntry<bool>)typeof(Plugin).GetField("Painterly", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            ConfigEntry<bool> painterly = Game.Setting<bool>("Painterly");
             painterly.Value = false;
             try
             {
@@ -101,9 +98,9 @@ namespace VolvaMirror.Tests
                 // 599.4x799.2 at (660.3, 140.4); red and green tell where each corner came from.
                 foreach (var (id, w, h, left, right) in new[] { (m.Groups[1].Value, 800, 600, 57, 198), (m.Groups[2].Value, 600, 800, 88, 167) })
                 {
-                    Assert.True(File.Exists(Path.Combine(Game.Folder, "BepInEx", "volvamirror_photos", "Midgard_1234567890", id + ".jpg")));
+                    Assert.True(File.Exists(Game.WorldFile(id)));
                     var shot = new Texture2D(2, 2);
-                    Assert.True(shot.LoadImage(File.ReadAllBytes(Cache(id))));
+                    Assert.True(shot.LoadImage(File.ReadAllBytes(Game.Cache(id))));
                     Assert.Equal((w, h), (shot.width, shot.height));
                     Color32 bottomLeft = shot.GetPixel(2, 2), topRight = shot.GetPixel(w - 3, h - 3);
                     Assert.InRange(bottomLeft.r, left - 6, left + 6);

@@ -10,14 +10,9 @@ namespace VolvaMirror.Tests
         {
             Assert.Contains("[Info   :Mirror of Memories] Mirror of Memories 0.2.5 loaded.", Game.StartLog);
             Assert.Contains("Bundle loaded: 18 sounds", Game.StartLog);
-            object Setting(string field)
-            {
-                object entry = typeof(Plugin).GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
-                return entry.GetType().GetProperty("Value").GetValue(entry);
-            }
-            Assert.Equal(70, Setting("JpgQuality"));
-            Assert.Equal(0.8f, Setting("Volume"));
-            Assert.Equal("0,0,0", Setting("HandOffset"));
+            Assert.Equal(70, Game.Setting<int>("JpgQuality").Value);
+            Assert.Equal(0.8f, Game.Setting<float>("Volume").Value);
+            Assert.Equal("0,0,0", Game.Setting<string>("HandOffset").Value);
             Game.Fresh();
             // The config file set the turn key to X; the view's hint line shows it.
             string view = Game.Run("give VM_Mirror", "equip VM_Mirror", "press Block", "wait 0.1", "view");
@@ -56,7 +51,7 @@ namespace VolvaMirror.Tests
             string bundle = Path.Combine(System.AppContext.BaseDirectory, "volvamirror");
             File.Move(bundle, bundle + ".away");
             string output;
-            try { output = Game.Capture(() => new UnityEngine.GameObject("second").AddComponent<Plugin>()); }
+            try { output = Host.World.Capture(() => new UnityEngine.GameObject("second").AddComponent<Plugin>()); }
             finally { File.Move(bundle + ".away", bundle); }
             Assert.Contains("[Error  :Mirror of Memories] Asset bundle not found: " + bundle, output);
             Assert.DoesNotContain("loaded.", output);

@@ -9,7 +9,6 @@ namespace VolvaMirror.Tests
     public class StoreTests
     {
         private const string Rpc = "VolvaMirror_Photos";
-        private static string WorldFile(string id) => Path.Combine(Game.Folder, "BepInEx", "volvamirror_photos", "Midgard_1234567890", id + ".jpg");
 
         private static string Jpg(string name, int w)
         {
@@ -20,8 +19,7 @@ namespace VolvaMirror.Tests
 
         private static void HangOnNewFrame(float x, string id)
         {
-            Game.Fresh();
-            Game.Run($"wall {x} 1.5 4 3 3 0.2", "give Hammer", $"move {x} 0 1.5", $"look {x} 1.7 3.9", "place VM_FrameS", "build", $"look {x} 1.6 3.9");
+            FrameTests.FrameOnWall(x);
             Game.World.Player.GetInventory().AddItem(PhotoItems.Make(new PhotoItems.Info { Id = id, By = "Halla", Day = 1 }));
         }
 
@@ -32,30 +30,30 @@ namespace VolvaMirror.Tests
             HangOnNewFrame(80f, "00000000000a0001");
             string log = Game.Run("press Use", "wait 0.6", "press Use", "press Use", "wait 0.6");
             Assert.Single(Regex.Matches(log, "Picture 00000000000a0001 sent to the server of this world."));
-            Assert.Equal(File.ReadAllBytes(cached), File.ReadAllBytes(WorldFile("00000000000a0001")));
+            Assert.Equal(File.ReadAllBytes(cached), File.ReadAllBytes(Game.WorldFile("00000000000a0001")));
 
             Game.Run("peer 101", $"peer 101 {Rpc} 1 00000000000a0001 " + Jpg("other.jpg", 16));
-            Assert.Equal(File.ReadAllBytes(cached), File.ReadAllBytes(WorldFile("00000000000a0001")));
+            Assert.Equal(File.ReadAllBytes(cached), File.ReadAllBytes(Game.WorldFile("00000000000a0001")));
 
             string big = Path.Combine(Game.Folder, "big.bin");
             File.WriteAllBytes(big, new byte[(2 << 20) + 1]);
             Assert.Contains("Picture 00000000000a0002 too big, ignored.", Game.Run($"peer 101 {Rpc} 1 00000000000a0002 {big}"));
-            Assert.False(File.Exists(WorldFile("00000000000a0002")));
+            Assert.False(File.Exists(Game.WorldFile("00000000000a0002")));
         }
 
         [Fact]
         public void TheServerSendsWhatItHoldsFillingItsWorldFolderFromItsCache()
         {
             Game.Run("peer 102");
-            Directory.CreateDirectory(Path.GetDirectoryName(WorldFile("x")));
-            File.Copy(Jpg("stored.jpg", 32), WorldFile("00000000000b0001"), true);
-            int size = (int)new FileInfo(WorldFile("00000000000b0001")).Length;
+            Directory.CreateDirectory(Path.GetDirectoryName(Game.WorldFile("x")));
+            File.Copy(Jpg("stored.jpg", 32), Game.WorldFile("00000000000b0001"), true);
+            int size = (int)new FileInfo(Game.WorldFile("00000000000b0001")).Length;
             Assert.Contains($"[to 102] {Rpc} 3 00000000000b0001 {size}", Game.Run($"peer 102 {Rpc} 2 00000000000b0001"));
 
             string cached = Game.Picture("00000000000b0002");
             string log = Game.Run($"peer 102 {Rpc} 2 00000000000b0002");
             Assert.Contains($"[to 102] {Rpc} 3 00000000000b0002 {new FileInfo(cached).Length}", log);
-            Assert.True(File.Exists(WorldFile("00000000000b0002")));
+            Assert.True(File.Exists(Game.WorldFile("00000000000b0002")));
         }
 
         [Fact]
@@ -96,7 +94,7 @@ namespace VolvaMirror.Tests
 
             log = Game.Run($"peer 105 {Rpc} 1 {id} " + Jpg("fetched.jpg", 40), "wait 0.6", "inspect", "inspect RightHand", "inspect photo_d0001", "icon 3");
             Assert.Contains("Received picture " + id, log);
-            Assert.True(File.Exists(Path.Combine(Game.Folder, "BepInEx", "cache", "VolvaMirror", id + ".jpg")));
+            Assert.True(File.Exists(Game.Cache(id)));
             Assert.Equal(3, Regex.Matches(log, $"texture vm_photo_{id} 40x40").Count);
             Assert.Contains($"vm_thumb_{id} 40x40", log);
         }
@@ -106,7 +104,7 @@ namespace VolvaMirror.Tests
         {
             Game.Picture("00000000000e0001");
             Assert.Contains("The server asked for picture 00000000000e0001, sent it.", Game.Run("peer 106", $"peer 106 {Rpc} 5 00000000000e0001"));
-            Assert.True(File.Exists(WorldFile("00000000000e0001")));
+            Assert.True(File.Exists(Game.WorldFile("00000000000e0001")));
 
             string log = Game.Run($"peer 106 {Rpc} 2 ../../../secret", $"peer 106 {Rpc} 2 00000000000e000g", $"peer 106 {Rpc} 2 00000000000e00011");
             Assert.DoesNotContain("[to", log);
