@@ -141,9 +141,9 @@ namespace VolvaMirror
                     y += Mathf.Sin(ang);
                     ang += (float)(rng.NextDouble() - 0.5) * 0.25f;
                     int ix = (int)x, iy = (int)y;
-                    // Walks stop one pixel short of every border, so the ix + 1 and iy + 1
-                    // neighbours written below always stay inside the array.
-                    if (ix < 1 || iy < 1 || ix >= N - 1 || iy >= N - 1) return;
+                    // Walks stop one pixel short of the right and top borders, so the ix + 1 and
+                    // iy + 1 neighbours written below always stay inside the array.
+                    if (ix < 0 || iy < 0 || ix >= N - 1 || iy >= N - 1) return;
                     // Strength fades from 1 at the root to 0.4 at the end of the walk. For
                     // example, halfway with len = 100 gives 1 - 0.5 * 0.6 = 0.7.
                     float s = 1f - i / len * 0.6f;

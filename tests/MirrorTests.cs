@@ -41,6 +41,19 @@ namespace VolvaMirror.Tests
             Assert.Contains("caption zoom: x1.0", up);
             Assert.Contains("[X] wide / tall", up);
 
+            // The frost grows in from all four edges of the glass.
+            Color32[] frost = GameObject.Find("frost").GetComponent<UnityEngine.UI.Image>().sprite.texture.GetPixels32();
+            int Etched(int x0, int y0, int w, int h)
+            {
+                int n = 0;
+                for (int y = y0; y < y0 + h; y++)
+                    for (int x = x0; x < x0 + w; x++)
+                        if (frost[y * 512 + x].a > 170) n++;
+                return n;
+            }
+            int left = Etched(0, 0, 8, 512), right = Etched(504, 0, 8, 512), bottom = Etched(0, 0, 512, 8), top = Etched(0, 504, 512, 8);
+            Assert.True(left * 2 > right && bottom * 2 > top, $"etched rims: left {left}, right {right}, bottom {bottom}, top {top}");
+
             string zoomed = Game.Run("wheel 1", "wait 1", "view");
             Assert.Contains("fov 47.3", zoomed);
             Assert.Contains("caption zoom: x1.2", zoomed);
