@@ -85,6 +85,9 @@ namespace VolvaMirror
         {
             // Only the ZDO owner writes, so the RPC has no effect on other peers.
             if (!m_nview.IsOwner()) return;
+            // A hang that reaches a frame that is already taken drops the earlier picture
+            // rather than losing it.
+            if (!string.IsNullOrEmpty(id)) DropPicture();
             var z = m_nview.GetZDO();
             z.Set(KId, id ?? "");
             z.Set(KTall, tall);
@@ -147,8 +150,11 @@ namespace VolvaMirror
                 {
                     Id = cur, Tall = z.GetBool(KTall, false),
                     By = z.GetString(KBy, ""), Day = z.GetInt(KDay, 0) }, transform.position);
-                // Cleared through the RPC, because only the owner may write the ZDO.
+                // Cleared through the RPC, because the owner holds the ZDO. The local id is
+                // cleared at once too, as DropPicture does, so a second press before the owner's
+                // clear arrives gives no second copy.
                 m_nview.InvokeRPC("VM_Set", "", false, "", 0);
+                z.Set(KId, "");
                 Assets.PlayAt("vm_bookFlip2", transform.position, .6f, 12f);
                 return true;
             }

@@ -84,6 +84,19 @@ namespace VolvaMirror.Tests
         }
 
         [Fact]
+        public void AHangThatReachesATakenFrameDropsTheEarlierPicture()
+        {
+            FrameOnWall(66f);
+            GivePicture("0000000000000f01", false);
+            Game.Run("press Use");
+            // Another player's hang of their own picture, sent before this one reached them.
+            Game.World.Player.GetHoverObject().GetComponentInParent<ZNetView>().InvokeRPC("VM_Set", "0000000000000f02", true, "Sigrun", 4);
+            string log = Game.Run("wait 0.6", "ground", "hover");
+            Assert.Contains("{vm_photo=0000000000000f01, vm_tall=0, vm_by=Halla, vm_day=2}", log);
+            Assert.Contains("Frozen vision · by Sigrun · day 4", log);
+        }
+
+        [Fact]
         public void DismantlingAFrameDropsItsPicture()
         {
             FrameOnWall(62f);
