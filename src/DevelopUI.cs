@@ -169,7 +169,7 @@ namespace VolvaMirror
             var pr = ri.rectTransform;
             pr.SetParent((RectTransform)go.transform, false);
             pr.anchorMin = pr.anchorMax = new Vector2(0.5f, 0.5f);
-            // Tall shots get a 9:16 box, 240 × 0.5625 = 135 wide by the full 180 high.
+            // Tall shots (600x800) get a 3:4 box, 240 × 0.5625 = 135 wide by the full 180 high.
             pr.sizeDelta = sh.Tall ? new Vector2(CellW * 0.5625f, CellH) : new Vector2(CellW, CellH);
             var tex = PhotoStore.Get(sh.Id);
             ri.texture = tex;

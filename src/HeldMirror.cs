@@ -9,6 +9,7 @@ namespace VolvaMirror
         private Transform m_model;
         private Renderer m_glass;
         private Material m_glassMat, m_photoMat;
+        private Mesh m_uvMesh;
         private string m_shown;
         private Vector2 m_glassAspect = new Vector2(1, 1);
         private float m_tick;
@@ -38,7 +39,7 @@ namespace VolvaMirror
             PhotoStore.Loaded += OnLoaded;
         }
 
-        private void OnDestroy() { PhotoStore.Loaded -= OnLoaded; }
+        private void OnDestroy() { PhotoStore.Loaded -= OnLoaded; Destroy(m_uvMesh); Destroy(m_photoMat); }
         /// <summary>
         /// Clearing m_shown makes the next tick show the photo once it has loaded.
         /// </summary>
@@ -57,7 +58,7 @@ namespace VolvaMirror
             for (int i = 0; i < verts.Length; i++)
                 uvs[i] = new Vector2((b.max.x - verts[i].x) / b.size.x, (verts[i].y - b.min.y) / b.size.y);
             mesh.uv = uvs;
-            mf.sharedMesh = mesh;
+            mf.sharedMesh = m_uvMesh = mesh;
             m_glassAspect = new Vector2(b.size.x, b.size.y);
         }
 

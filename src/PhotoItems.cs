@@ -108,7 +108,7 @@ namespace VolvaMirror
     /// mått.</summary>
     public class PhotoItemVisual : MonoBehaviour
     {
-        Renderer m_r; string m_id; bool m_tall;
+        Renderer m_r; Material m_mat; string m_id; bool m_tall;
 
         void Start()
         {
@@ -122,7 +122,7 @@ namespace VolvaMirror
 
             var info = PhotoItems.Read(drop.m_itemData);
             m_id = info.Id; m_tall = info.Tall;
-            m_r.sharedMaterial = Assets.NewPhotoMaterial();
+            m_r.sharedMaterial = m_mat = Assets.NewPhotoMaterial();
             m_r.transform.localScale = m_tall
                 ? new Vector3(.135f, .18f, 1f)
                 : new Vector3(.23f, .17f, 1f);
@@ -132,7 +132,7 @@ namespace VolvaMirror
             PhotoStore.Loaded += OnLoaded;
         }
 
-        void OnDestroy() { PhotoStore.Loaded -= OnLoaded; }
+        void OnDestroy() { PhotoStore.Loaded -= OnLoaded; Destroy(m_mat); }
 
         void OnLoaded(string id) { if (id == m_id) Show(); }
 

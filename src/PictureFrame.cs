@@ -44,7 +44,7 @@ namespace VolvaMirror
             PhotoStore.Loaded += OnLoaded;
         }
 
-        void OnDestroy() { PhotoStore.Loaded -= OnLoaded; }
+        void OnDestroy() { PhotoStore.Loaded -= OnLoaded; Destroy(m_mat); }
 
         /// <summary>
         /// Resets the shown id so the next poll redraws with the image that has just arrived.

@@ -67,6 +67,12 @@ namespace VolvaMirror
             }
         }
 
+        private void OnDestroy()
+        {
+            Destroy(m_liquidMat);
+            Destroy(m_photoMat);
+        }
+
         public string GetHoverName()
         {
             return Localization.instance.Localize("$vm_cauldron");
