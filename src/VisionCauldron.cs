@@ -158,8 +158,9 @@ namespace VolvaMirror
         /// <summary>Всякий видит, как видение поднимается</summary>
         private void RPC_Develop(string id, bool tall, long by)
         {
-            // Every RPC restarts the timeline, even mid-run; the only overlap guard is the Busy
-            // check in Develop.
+            // A develop that arrives mid-run is left alone: each payer's own client runs its own
+            // develop first, so every payer still gets the picture that was paid for.
+            if (m_t >= 0f) return;
             m_id = id;
             m_tall = tall;
             m_by = by;

@@ -73,8 +73,10 @@ namespace VolvaMirror.Tests
         public void DevelopingTurnsAShotIntoAPictureItem()
         {
             Pictures("00000000000000d1", "00000000000000d2");
-            Cauldron(28f, "00000000000000d1:L;00000000000000d2:L");
+            VisionCauldron cauldron = Cauldron(28f, "00000000000000d1:L;00000000000000d2:L");
             string log = Game.Run("give LeatherScraps 2", "give Resin", "press Use", "click Develop", "ui", "hover");
+            // Another player's develop, sent before this one reached them, leaves this run alone.
+            cauldron.GetComponent<ZNetView>().InvokeRPC(ZNetView.Everybody, "VM_Develop", "00000000000000d9", true, 42L);
             Assert.Contains("no panel open", log);
             Assert.Contains("A vision is rising...", log);
             Assert.Contains("[message] The cauldron is still at work", Game.Run("press Use"));
