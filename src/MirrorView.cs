@@ -29,6 +29,8 @@ public class MirrorView : MonoBehaviour
     private float m_camDistance = -1f;
     private bool m_tall;
     private bool m_busy;
+    // The unpainted copy of a capture under way, freed by Exit if the capture is cut short.
+    private Texture2D m_raw;
     private float m_enterT;
     private float m_cooldown;
     private bool m_hudWasHidden;
@@ -271,6 +273,10 @@ public class MirrorView : MonoBehaviour
         // frost and flash before the next use.
         StopAllCoroutines();
         m_busy = false;
+        if ((bool)m_raw)
+        {
+            Destroy(m_raw);
+        }
 
         if ((bool)m_canvas)
         {
@@ -374,7 +380,7 @@ public class MirrorView : MonoBehaviour
         // into the temporary one.
         var prev = RenderTexture.active;
         RenderTexture.active = rt;
-        var raw = new Texture2D(ow, oh, TextureFormat.RGB24, false);
+        var raw = m_raw = new Texture2D(ow, oh, TextureFormat.RGB24, false);
         raw.ReadPixels(new Rect(0, 0, ow, oh), 0, 0);
         raw.Apply();
         RenderTexture.active = prev;
