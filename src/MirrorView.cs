@@ -1,13 +1,10 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
-using BepInEx;
-using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
-using Logger = Jotunn.Logger;
 using Random = UnityEngine.Random;
 
 namespace VolvaMirror;

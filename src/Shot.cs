@@ -1,7 +1,3 @@
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-
 namespace VolvaMirror
 {
     /// <summary>
