@@ -142,7 +142,7 @@ public class MirrorView : MonoBehaviour
 
         // Leaving is checked before the busy test, so death, a menu or putting the mirror away
         // also cut a capture short. Exit stops the coroutine.
-        if (mirror == null || !(bool)p || p.IsDead() || !CanUse(p))
+        if (mirror == null || !p || p.IsDead() || !CanUse(p))
         {
             Exit();
             return;
@@ -194,8 +194,8 @@ public class MirrorView : MonoBehaviour
 
         if (ZInput.GetButtonDown("Attack") && m_cooldown <= 0f)
         {
-            // The limit of 6 matches the "/6" shown in the count caption.
-            if (Mirror.Shots(mirror).Count >= 6)
+            // The same limit is shown in the count caption.
+            if (Mirror.Shots(mirror).Count >= Mirror.Capacity)
             {
                 p.Message(MessageHud.MessageType.Center, "$vm_mirror_full");
                 Play("vm_shatter_LedasLuzta2", 0.5f);
@@ -215,7 +215,7 @@ public class MirrorView : MonoBehaviour
 
     private static bool CanUse(Player p)
     {
-        return (bool)p && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen()
+        return p && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen()
                && !TextInput.IsVisible() && !Console.IsVisible() && !StoreGui.IsVisible()
                && !Hud.IsPieceSelectionVisible() && !DevelopUI.IsOpen
                && (Chat.instance == null || !Chat.instance.HasFocus());
@@ -239,14 +239,14 @@ public class MirrorView : MonoBehaviour
         m_flash.color = new Color(1f, 1f, 1f, 0f);
         m_canvas.enabled = true;
 
-        if ((bool)Hud.instance)
+        if (Hud.instance)
         {
             // Hide the HUD, remembering whether the player had already hidden it.
             m_hudWasHidden = Hud.instance.m_userHidden;
             Hud.instance.m_userHidden = true;
         }
 
-        if ((bool)GameCamera.instance)
+        if (GameCamera.instance)
         {
             // Saved so Exit can put the camera distance back. The start value of -1 means nothing
             // was saved, and no restore happens then.
@@ -270,20 +270,20 @@ public class MirrorView : MonoBehaviour
         // frost and flash before the next use.
         StopAllCoroutines();
         m_busy = false;
-        if ((bool)m_raw)
+        if (m_raw)
         {
             Destroy(m_raw);
         }
 
-        if ((bool)m_canvas)
+        if (m_canvas)
         {
             m_canvas.enabled = false;
         }
-        if ((bool)Hud.instance)
+        if (Hud.instance)
         {
             Hud.instance.m_userHidden = m_hudWasHidden;
         }
-        if ((bool)GameCamera.instance && m_camDistance > 0f)
+        if (GameCamera.instance && m_camDistance > 0f)
         {
             CamDistance(GameCamera.instance) = m_camDistance;
         }
@@ -310,7 +310,7 @@ public class MirrorView : MonoBehaviour
         // player's own body does not block the lens.
         foreach (var r in m_hidden)
         {
-            if ((bool)r)
+            if (r)
             {
                 r.forceRenderingOff = false;
             }
@@ -318,7 +318,7 @@ public class MirrorView : MonoBehaviour
         m_hidden.Clear();
 
         var p = Player.m_localPlayer;
-        if (!hide || !(bool)p)
+        if (!hide || !p)
         {
             return;
         }
@@ -509,7 +509,7 @@ public class MirrorView : MonoBehaviour
         ZRoutedRpc.instance.Register<Vector3>("VolvaMirror_Snap", (sender, pos) =>
         {
             // The sender already played its own effect, so it skips its own broadcast.
-            if ((bool)Player.m_localPlayer && sender == ZNet.GetUID())
+            if (Player.m_localPlayer && sender == ZNet.GetUID())
             {
                 return;
             }
@@ -530,7 +530,7 @@ public class MirrorView : MonoBehaviour
     private void Play(string clip, float vol)
     {
         var c = Assets.Sound(clip);
-        if ((bool)c && (bool)m_audio)
+        if (c && m_audio)
         {
             m_audio.PlayOneShot(c, vol * Plugin.Volume.Value);
         }
@@ -559,7 +559,7 @@ public class MirrorView : MonoBehaviour
 
     private void BuildUI()
     {
-        if ((bool)m_canvas)
+        if (m_canvas)
         {
             return;
         }
@@ -678,7 +678,7 @@ public class MirrorView : MonoBehaviour
         string key = sw + "x" + sh + (m_tall ? "T" : "W");
         if (key != m_mistKey)
         {
-            if ((bool)m_mistTex)
+            if (m_mistTex)
             {
                 Destroy(m_mistTex);
             }
@@ -744,7 +744,7 @@ public class MirrorView : MonoBehaviour
         var held = Mirror.Equipped(Player.m_localPlayer);
         m_count.fontSize = m_zoom.fontSize = m_mode.fontSize = fs;
         m_hint.fontSize = Mathf.RoundToInt(fs * 0.9f);
-        m_count.text = Localization.instance.Localize("$vm_mirror_count " + Mirror.Shots(held).Count + "/" + 6);
+        m_count.text = Localization.instance.Localize("$vm_mirror_count " + Mirror.Shots(held).Count + "/" + Mirror.Capacity);
         m_zoom.text = "x" + (55f / Fov).ToString("0.0");
         m_mode.text = Localization.instance.Localize(Selfie ? "<color=#9FE8E0>$vm_selfie</color>" : "");
         Place(m_count.rectTransform, new Vector2(win.xMin + reach, lowRow), new Vector2(400, fs * 1.6f), 0, new Vector2(0, 0));
