@@ -50,10 +50,10 @@ namespace VolvaMirror
                     }
                     px[y * tw + x] = c;
                 }
-            var t2 = new Texture2D(tw, th, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, name = "vm_mist" };
-            t2.SetPixels32(px);
-            t2.Apply();
-            return t2;
+            var tex = new Texture2D(tw, th, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, name = "vm_mist" };
+            tex.SetPixels32(px);
+            tex.Apply();
+            return tex;
         }
 
         private static float Hash(int x, int y)
@@ -95,7 +95,7 @@ namespace VolvaMirror
                 {
                     var uv = new Vector2(x + 0.5f, y + 0.5f);
                     float d = 99f;
-                    for (int s = 0; s < segs.GetLength(0); s++) d = Mathf.Min(d, SegDist(uv, segs[s][0], segs[s][1]));
+                    for (int s = 0; s < segs.Length; s++) d = Mathf.Min(d, SegDist(uv, segs[s][0], segs[s][1]));
                     // The core is solid within 1.2 pixels of a stroke and fades out by 2.2. A glow
                     // of up to 0.45 alpha reaches 9 pixels.
                     float core = Mathf.Clamp01(2.2f - d), glow = Mathf.Clamp01(1f - d / 9f) * 0.45f;

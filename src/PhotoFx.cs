@@ -34,11 +34,11 @@ namespace VolvaMirror
                         {
                             // Rows are clamped to the border, so every window always has 9
                             // samples, even at the edges.
-                            int kk = yy < 0 ? 0 : yy >= h ? h - 1 : yy;
-                            for (int xx0 = x0; xx0 <= x0 + 2; xx0++)
+                            int cy = yy < 0 ? 0 : yy >= h ? h - 1 : yy;
+                            for (int xx = x0; xx <= x0 + 2; xx++)
                             {
-                                int ii = xx0 < 0 ? 0 : xx0 >= w ? w - 1 : xx0;
-                                var p = src[kk * w + ii];
+                                int cx = xx < 0 ? 0 : xx >= w ? w - 1 : xx;
+                                var p = src[cy * w + cx];
                                 sR += p.r; sG += p.g; sB += p.b;
                                 float l = p.r * .3f + p.g * .59f + p.b * .11f;
                                 sL += l; sQ += l * l; n++;

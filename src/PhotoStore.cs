@@ -89,7 +89,7 @@ namespace VolvaMirror
             // Ids go straight into file paths, so only 16 hex digits are accepted and no
             // separators can get through.
             if (string.IsNullOrEmpty(id) || id.Length != 16) return false;
-            foreach (var c in id.ToCharArray()) if (!Uri.IsHexDigit(c)) return false;
+            foreach (var c in id) if (!Uri.IsHexDigit(c)) return false;
             return true;
         }
         static string CacheFile(string id) => Path.Combine(CacheDir, id + ".jpg");
@@ -167,8 +167,8 @@ namespace VolvaMirror
             var t = Get(id);
             if (!t) return null;
             // Centre square crop. For example, 640x480 gives a 480 square starting at x=80, y=0.
-            int sd = Mathf.Min(t.width, t.height);
-            var r = new Rect((t.width - sd) / 2f, (t.height - sd) / 2f, sd, sd);
+            int side = Mathf.Min(t.width, t.height);
+            var r = new Rect((t.width - side) / 2f, (t.height - side) / 2f, side, side);
             s = Sprite.Create(t, r, new Vector2(.5f, .5f), 100f);
             s.name = "vm_thumb_" + id;
             s_thumb[id] = s;

@@ -113,11 +113,11 @@ namespace VolvaMirror
         {
             CustomLocalization loc = LocalizationManager.Instance.GetLocalization();
             // Passed by ref as the language name, and reused below for Russian.
-            string eng = "English";
+            string language = "English";
 
             // vm_need_materials spells out the cost checked in VisionCauldron.Develop; keep the
             // two in step.
-            loc.AddTranslation(ref eng, new Dictionary<string, string>
+            loc.AddTranslation(ref language, new Dictionary<string, string>
             {
                 { "vm_mirror", "Mirror of Memories" },
                 { "vm_mirror_desc", "A hand mirror of polished bronze in a carved frame, with a raven that keeps what it has seen. Whatever it reflects can be frozen into a vision and later developed in the Cauldron of Visions." },
@@ -167,8 +167,8 @@ namespace VolvaMirror
             });
 
             // The same variable now carries the Russian language name.
-            eng = "Russian";
-            loc.AddTranslation(ref eng, new Dictionary<string, string>
+            language = "Russian";
+            loc.AddTranslation(ref language, new Dictionary<string, string>
             {
                 { "vm_mirror", "Зеркало памяти" },
                 { "vm_mirror_desc", "Ручное зеркало из полированной бронзы в резной оправе, с вороном, который хранит увиденное. Всё, что оно отражает, можно заморозить в видение и потом проявить в Котле видений." },

@@ -159,15 +159,15 @@ namespace VolvaMirror
                         Branch(x, y, ang + (rng.NextDouble() < 0.5 ? 0.9f : -0.9f), len * 0.45f, depth + 1);
                 }
             }
-            // seed % 4 cycles through the edges: 0 is the left edge heading +X, 1 the right edge
+            // walk % 4 cycles through the edges: 0 is the left edge heading +X, 1 the right edge
             // heading -X, 2 the bottom heading +Y, 3 the top heading -Y. Of the 70 walks, 18, 18,
             // 17 and 17 start on each edge.
-            for (int seed = 0; seed < 70; seed++)
+            for (int walk = 0; walk < 70; walk++)
             {
-                int edge = seed % 4;
-                float x0 = (float)rng.NextDouble() * N;
-                float x = edge == 1 ? N - 1 : (edge == 0 ? 0 : x0);
-                float y = edge == 3 ? N - 1 : (edge == 2 ? 0 : x0);
+                int edge = walk % 4;
+                float along = (float)rng.NextDouble() * N;
+                float x = edge == 1 ? N - 1 : (edge == 0 ? 0 : along);
+                float y = edge == 3 ? N - 1 : (edge == 2 ? 0 : along);
                 float a = (edge == 2 ? Mathf.PI / 2 : edge == 1 ? Mathf.PI : edge == 0 ? 0f : -Mathf.PI / 2)
                           + (float)(rng.NextDouble() - 0.5) * 1.2f;
                 Branch(x, y, a, 60f + (float)rng.NextDouble() * 120f, 0);
@@ -226,8 +226,8 @@ namespace VolvaMirror
                 m => m.Contains("stone") && !m.Contains("snow")) ?? s_wood;
             // Standard shader reference: a vanilla creature material, else a
             // fresh Standard material
-            Material lime = Pick(new[] { "Boar" }, s => s == "Standard", m => true);
-            s_standard = lime ? lime : new Material(Shader.Find("Standard"));
+            Material creature = Pick(new[] { "Boar" }, s => s == "Standard", m => true);
+            s_standard = creature ? creature : new Material(Shader.Find("Standard"));
             Plugin.Log.LogInfo("Materials: wood=" + Name(s_wood) + " stone=" + Name(s_stone)
                                + " standard=" + Name(s_standard));
         }
