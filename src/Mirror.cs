@@ -15,7 +15,7 @@ namespace VolvaMirror
         private const string KShots = "vm_shots";
 
         public static bool IsMirror(ItemDrop.ItemData it) =>
-            it != null && it.m_dropPrefab && it.m_dropPrefab.name == "VM_Mirror";
+            it != null && it.m_dropPrefab && it.m_dropPrefab.name == Assets.MirrorItem;
 
         public static ItemDrop.ItemData Equipped(Player p)
         {

@@ -24,7 +24,7 @@ namespace VolvaMirror
         /// photo.
         /// </summary>
         public static bool IsPhoto(ItemDrop.ItemData it) =>
-            it != null && it.m_dropPrefab && it.m_dropPrefab.name == "VM_Photo";
+            it != null && it.m_dropPrefab && it.m_dropPrefab.name == Assets.PhotoItem;
 
         public static Info Read(ItemDrop.ItemData it)
         {
@@ -38,7 +38,7 @@ namespace VolvaMirror
 
         public static ItemDrop.ItemData Make(Info i)
         {
-            var prefab = ObjectDB.instance.GetItemPrefab("VM_Photo");
+            var prefab = ObjectDB.instance.GetItemPrefab(Assets.PhotoItem);
             // Works on a clone so each photo's custom data is written to its own item and not to
             // the prefab's.
             var it = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
